@@ -10,7 +10,7 @@ namespace EnglishSquares;
 static class Ai
 {
     const int Infinity = int.MaxValue - 1;
-    static readonly int[] Budgets = [2_000, 8_000, 30_000, 80_000, 200_000];
+    static readonly int[] Budgets = [2_000, 15_000, 60_000, 200_000, 500_000];
 
     public static AiSearchResult Search(Map root)
     {

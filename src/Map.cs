@@ -243,7 +243,7 @@ sealed class Map
         // A line brings every musket to bear; artillery fire tears into the packed ranks of a square.
         int factor = unit.Type == unitEnum.Artillery ? (target.Stance == stanceEnum.Square ? 225 : 150)
             : unit.Stance == stanceEnum.Line ? 100 : 50;
-        int damage = Power(unit) * factor / Shield(target) / 8;
+        int damage = Math.Max(1, Power(unit) * factor / Shield(target) / 8);
         if (!Hurt(target, damage, damage / 2)) return EnumResult.Damaged;
         Win(unit);
         return EnumResult.Destroyed;
@@ -307,17 +307,26 @@ sealed class Map
         int own = 0, enemy = 0, closing = 0, shelter = 0;
         foreach (MapUnit unit in Units)
         {
-            int worth = 40 + unit.Strength + unit.Morale / 2 + unit.Support * 5;
-            if (unit.Player != side) { enemy += worth; continue; }
-            own += worth;
-            shelter += Shield(unit) - 100 + unit.Support * 5;
-            closing -= Units.Where(other => other.Player != side).Select(other => Distance(unit, other.X, other.Y)).DefaultIfEmpty().Min();
+            // A unit counts far above its strength, so that no gain in closing outweighs a kill.
+            int worth = 1000 + unit.Strength + unit.Morale / 2 + unit.Support * 2;
+            // Each unit's distance from its nearest enemy, of both sides: a destroyed enemy
+            // leaves the sum with its own distance.
+            closing -= Units.Where(other => other.Player != unit.Player).Select(other => Distance(unit, other.X, other.Y)).DefaultIfEmpty().Min();
+            if (unit.Player != side) enemy += worth;
+            else
+            {
+                own += worth;
+                shelter += Shield(unit) - 100 + unit.Support * 5;
+            }
         }
         if (enemy == 0) return Won;
         if (own == 0) return -Won;
+        // The pull towards the enemy grows with the turns, so that waiting at the edge of the
+        // enemy's range does not go on for ever.
+        closing *= Math.Min(3 + Turn / 4, 15);
         return character switch
         {
-            enumCharacter.Aggressive => own - 2 * enemy + 3 * closing,
+            enumCharacter.Aggressive => own - 2 * enemy + 2 * closing,
             enumCharacter.Defensive => 2 * own - enemy + shelter,
             enumCharacter.Suicidal => -enemy + closing,
             _ => own - enemy + closing
