@@ -13,18 +13,19 @@ public class AiTests
         Assert.Equal((3, map.LegalActions().Count), (result.CompletedDepth, result.RootLegal));
         Assert.True(result.Candidates[0].Score > Map.Won);
         Assert.Equal(result.Candidates.OrderByDescending(candidate => candidate.Score), result.Candidates);
-        Assert.Equal((result.Move, result.Nodes), (Ai.Search(map).Move, Ai.Search(map).Nodes));
+        AiSearchResult again = Ai.Search(map);
+        Assert.Equal((result.Move, result.Nodes), (again.Move, again.Nodes));
     }
 
     [Fact]
     public void TheNodeBudgetNotTheClockEndsTheDeepening()
     {
         Map map = Shipped();
-        map.computerRank = AiRank.Marshal;
-        AiSearchResult result = Ai.Search(map);
+        map.computerRank = AiRank.Colonel;
+        AiSearchResult result = Ai.Search(map), again = Ai.Search(map);
         Assert.InRange(result.CompletedDepth, 1, map.lookaheadMoves - 1);
         Assert.All(result.Candidates, candidate => Assert.Equal(result.CompletedDepth, candidate.Depth));
-        Assert.Equal((result.Move, result.Nodes), (Ai.Search(map).Move, Ai.Search(map).Nodes));
+        Assert.Equal((result.Move, result.Nodes), (again.Move, again.Nodes));
     }
 
     [Fact]
