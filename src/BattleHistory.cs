@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace EnglishSquares
 {
     /// <summary>Battle entry with sequence for chronological sorting.</summary>

@@ -1,5 +1,3 @@
-using System.Windows.Forms;
-
 namespace EnglishSquares
 {
     public enum playerControlEnum { Human, OnlineHuman, Computer}
