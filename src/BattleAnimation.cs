@@ -45,8 +45,8 @@ internal sealed class BattleAnimation
         // The tail after impact is longest when units fall, so the fade of .81s fits inside it:
         // .3s musket impact with losses ends at 1.18s.
         duration = impactTime + (fallen.Length > 0 ? .88f : effect == Effect.Cannon ? .8f : .46f);
-        foreach (MovingUnit by in this.moving)
-            duration = Math.Max(duration, by.Start + by.Duration);
+        foreach (MovingUnit move in this.moving)
+            duration = Math.Max(duration, move.Start + move.Duration);
         if (effect == Effect.Movement)
         {
             // A movement effect times itself by its first move alone and so needs at least one
@@ -87,21 +87,21 @@ internal sealed class BattleAnimation
         float scale = Math.Min(tileWidth, tileHeight);
         if (showUnits)
         {
-            foreach (MovingUnit liquidation in moving)
+            foreach (MovingUnit move in moving)
             {
                 // Before its start a move clamps to 0 and sits at its origin; once complete it is
                 // skipped so the normally drawn unit takes over.
-                float amount = Math.Clamp((seconds - liquidation.Start) / liquidation.Duration, 0f, 1f);
+                float amount = Math.Clamp((seconds - move.Start) / move.Duration, 0f, 1f);
                 if (amount >= 1f) continue;
                 // Smoothstep: the unit eases in and out, so amount .5 still gives motion .5 but
                 // the ends move slowly.
                 float motion = amount * amount * (3 - 2 * amount);
-                PointF point = Interpolate(Center(liquidation.From), Center(liquidation.To), motion);
+                PointF point = Interpolate(Center(move.From), Center(move.To), motion);
                 // A slight hop makes the departure read as its own move, not map redraw.
                 point.Y -= MathF.Abs(MathF.Sin(amount * 3 * MathF.PI * 2))
                     * tileHeight * .034f * MathF.Sin(amount * MathF.PI);
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                graphics.DrawImage(liquidation.Sprite, point.X - tileWidth * .65f,
+                graphics.DrawImage(move.Sprite, point.X - tileWidth * .65f,
                     point.Y - tileHeight * .8f, tileWidth * 1.3f, tileHeight * 1.3f);
             }
             // Fallen units are timed from impact, so before impactTime their age is negative and

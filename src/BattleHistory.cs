@@ -15,7 +15,7 @@ namespace EnglishSquares
         private int sequence;
         private EnumResult resultBattle;
         /// <summary>Create a battle history record.</summary>
-        public BattleHistory(int ID, int X1, int Y1, int X2, int Y2, EnumResult result, int s)
+        public BattleHistory(int ID, int X1, int Y1, int X2, int Y2, EnumResult result, int sequence)
         {
             unitID = ID;
             fromX = X1;
@@ -23,7 +23,7 @@ namespace EnglishSquares
             toX = X2;
             toY = Y2;
             resultBattle = result;
-            sequence = s;
+            this.sequence = sequence;
         }
     }
 }

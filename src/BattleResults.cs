@@ -38,11 +38,11 @@ internal sealed class BattleResults : UserControl
         // widening the panel; kept at least 1.
         layout.ClientSizeChanged += (_, _) => summary.MaximumSize = new Size(Math.Max(1, layout.ClientSize.Width - layout.Padding.Horizontal - summary.Margin.Horizontal), 0);
         FlowLayoutPanel buttons = new() { AutoSize = true, WrapContents = false, Anchor = AnchorStyles.None };
-        Button review_button = new() { Text = "Review battlefield", AutoSize = true }, new_button = new() { Text = "New battle", AutoSize = true };
-        review_button.Click += (_, _) => review();
-        new_button.Click += (_, _) => newBattle();
-        buttons.Controls.Add(review_button);
-        buttons.Controls.Add(new_button);
+        Button reviewButton = new() { Text = "Review battlefield", AutoSize = true }, newButton = new() { Text = "New battle", AutoSize = true };
+        reviewButton.Click += (_, _) => review();
+        newButton.Click += (_, _) => newBattle();
+        buttons.Controls.Add(reviewButton);
+        buttons.Controls.Add(newButton);
         // Both effects fill the same artwork panel; SetResult shows one, both or neither.
         artwork.Controls.Add(fireworks);
         artwork.Controls.Add(fire);

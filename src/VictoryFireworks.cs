@@ -192,11 +192,11 @@ internal sealed class VictoryFireworks : Control
 
     private PointF Point(float time, Burst burst, float centerX, float centerY, float scale)
     {
-        // humanT runs 1 to 0 over the rise; squaring it makes the rocket slow as it nears the top.
-        float humanT = 1 - Math.Clamp(time / burst.LaunchTime, 0f, 1f);
+        // remaining runs 1 to 0 over the rise; squaring it makes the rocket slow as it nears the top.
+        float remaining = 1 - Math.Clamp(time / burst.LaunchTime, 0f, 1f);
         return new PointF(
-            centerX + burst.Drift * Width * humanT,
-            centerY + (Height - centerY) * humanT * humanT);
+            centerX + burst.Drift * Width * remaining,
+            centerY + (Height - centerY) * remaining * remaining);
     }
 
     private PointF Point(
