@@ -60,7 +60,7 @@ internal sealed class BattleAnimation
         particles = new Particle[effect switch { Effect.Cavalry => 22, Effect.Cannon => 58, _ => 17 }];
         for (int particle = 0; particle < particles.Length; particle++)
             particles[particle] = new(
-                Angle: 2f * MathF.PI * Random.Shared.NextSingle(),
+                Angle: MathF.Tau * Random.Shared.NextSingle(),
                 Speed: .23f + Random.Shared.NextSingle() * .87f,
                 Life: .36f + Random.Shared.NextSingle() * .6f,
                 Size: .026f + Random.Shared.NextSingle() * .085f,
@@ -98,7 +98,7 @@ internal sealed class BattleAnimation
                 float motion = amount * amount * (3 - 2 * amount);
                 PointF point = Interpolate(Center(move.From), Center(move.To), motion);
                 // A slight hop makes the departure read as its own move, not map redraw.
-                point.Y -= MathF.Abs(MathF.Sin(amount * 3 * MathF.PI * 2))
+                point.Y -= MathF.Abs(MathF.Sin(amount * 3 * MathF.Tau))
                     * tileHeight * .034f * MathF.Sin(amount * MathF.PI);
                 graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 graphics.DrawImage(move.Sprite, point.X - tileWidth * .65f,
